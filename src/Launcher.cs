@@ -156,7 +156,7 @@ namespace OnlyStream {
             } else {
                 psi.FileName = "node"; // fallback : Node installé dans le système
             }
-            psi.Arguments = "src\\bootstrap.js";
+            psi.Arguments = Path.Combine("src", "bootstrap.js");
             psi.WorkingDirectory = root;
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
