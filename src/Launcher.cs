@@ -42,6 +42,7 @@ namespace OnlyStream {
         volatile bool quitting = false;
         volatile bool restartNow = false;
         bool nodeMissingNotified = false;
+        readonly object logLock = new object();
 
         public TrayApp() {
             // Racine = dossier de l'exe, ou (s'il n'y est pas) le dossier parent :
@@ -519,9 +520,10 @@ namespace OnlyStream {
                 string dir = Path.Combine(root, "data", "logs");
                 Directory.CreateDirectory(dir);
                 // Uses local time. Each write opens, appends and closes the file, and logging
-                // errors are swallowed so they never stop the caller.
+                // errors are swallowed so they never stop the caller. The tray and the watchdog
+                // both log, so writes take turns: two at once would make one fail and lose its line.
                 string line = string.Format("[{0:yyyy-MM-dd HH:mm:ss}] [launcher] {1}\r\n", DateTime.Now, msg);
-                File.AppendAllText(Path.Combine(dir, "watchdog.log"), line, Encoding.UTF8);
+                lock (logLock) File.AppendAllText(Path.Combine(dir, "watchdog.log"), line, Encoding.UTF8);
             } catch { }
         }
 
