@@ -1,7 +1,7 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace OnlyStream.Tests {
@@ -76,10 +76,11 @@ namespace OnlyStream.Tests {
                 Tray t = b.Start();
                 t.Click("Désinstaller complètement…");
                 t.Answer("Valider", "secret");
-                Task<HttpListenerContext> call = other.GetContextAsync();
-                Assert.True(call.Wait(10000));
-                call.Result.Response.StatusCode = 503;
-                call.Result.Response.Close();
+                IAsyncResult call = other.BeginGetContext(null, null);
+                Assert.True(call.AsyncWaitHandle.WaitOne(10000));
+                HttpListenerResponse answer = other.EndGetContext(call).Response;
+                answer.StatusCode = 503;
+                answer.Close();
                 Assert.Equal("Vérification impossible (code 503).", t.Answer("OK"));
             }
             using (var b = new Bridge()) {
