@@ -64,6 +64,7 @@ namespace OnlyStream.Tests {
                 var other = Process.Start(new ProcessStartInfo("node", "src/bootstrap.js") { WorkingDirectory = b.Root, UseShellExecute = false });
                 Assert.True(Tray.Wait(() => b.Status("GET", "/client/") == 200));
                 Tray t = b.Start();
+                // Plus d'un tour de veille de 5 s : le port occupé n'est journalisé qu'une fois.
                 Thread.Sleep(6000);
                 Assert.Equal(1, b.Count("déjà occupé"));
                 t.Click("Redémarrer le service");
