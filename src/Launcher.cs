@@ -429,6 +429,8 @@ namespace OnlyStream {
                 // 0 means no HTTP response came back at all, such as a refused connection or a
                 // timeout, and it is reported as the service being unreachable.
                 int code = errResp != null ? (int)errResp.StatusCode : 0;
+                // The error response holds its pooled connection until it is closed.
+                if (errResp != null) errResp.Close();
                 string msg;
                 if (code == 401) msg = "Mot de passe incorrect.";
                 else if (code == 400) msg = "Aucun mot de passe n'est défini pour cet espace sur ce poste.\nContactez le support Nordvale.";
