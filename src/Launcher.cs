@@ -47,8 +47,7 @@ namespace OnlyStream {
         public TrayApp() {
             // Racine = dossier de l'exe, ou (s'il n'y est pas) le dossier parent :
             // l'exe sert aussi depuis \tools\.
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            root = Path.GetFullPath(baseDir);
+            root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
             // The exe may live in the bridge folder or one level below it. The folder counts as
             // the root only when it contains src\bootstrap.js; if neither candidate has it, the
             // exe folder is kept.
@@ -484,8 +483,7 @@ namespace OnlyStream {
             try {
                 string path = Path.Combine(root, "config", "config.json");
                 if (File.Exists(path)) {
-                    string json = File.ReadAllText(path);
-                    Match m = Regex.Match(json, "\"port\"\\s*:\\s*(\\d+)");
+                    Match m = Regex.Match(File.ReadAllText(path), "\"port\"\\s*:\\s*(\\d+)");
                     // Takes the first "port" key found anywhere in the file. A number too large
                     // for int throws inside the try and falls back to 8123.
                     if (m.Success) return int.Parse(m.Groups[1].Value);
@@ -537,8 +535,7 @@ namespace OnlyStream {
                 g.Clear(Color.Transparent);
                 using (var brush = new SolidBrush(Color.FromArgb(124, 58, 237)))
                     g.FillEllipse(brush, 1, 1, 30, 30);
-                var t = new[] { new Point(12, 9), new Point(24, 16), new Point(12, 23) };
-                g.FillPolygon(Brushes.White, t);
+                g.FillPolygon(Brushes.White, new[] { new Point(12, 9), new Point(24, 16), new Point(12, 23) });
             }
             // The icon wraps a GDI handle taken from the bitmap. It lives as long as the tray icon
             // does.
